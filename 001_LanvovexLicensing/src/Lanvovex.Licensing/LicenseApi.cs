@@ -12,7 +12,7 @@ public sealed class LicenseApiException : Exception
     public int Status { get; }
     public JsonElement Body { get; }
 
-    public LicenseApiException(int status, string code, string message, JsonElement body) : base(message)
+    public LicenseApiException(int status, string code, string message, JsonElement body = default) : base(message)
     {
         Status = status;
         Code = code;
