@@ -45,7 +45,7 @@ public sealed class LicenseStore
             var bytes = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(data), Entropy, DataProtectionScope.CurrentUser);
             File.WriteAllBytes(_file, bytes);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException or PlatformNotSupportedException)
         {
             // Not being able to save the licence must never take the application down.
         }
