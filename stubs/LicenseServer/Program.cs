@@ -2,6 +2,7 @@
 // can't be had here. It refuses every licence request: no key, token or manifest is ever issued.
 // The sign-in is bookkeeping only: a PKCE grant for the loopback redirect, and pairing codes that are
 // approved when their page is opened (where a person would sign in with Discord).
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -22,8 +23,7 @@ public static class LicenseServer
 
         static IResult Refuse(string code, string message, int status = 403) =>
             Results.Json(new { error = code, message }, statusCode: status);
-        static string NewId(int bytes = 24) => Convert.ToBase64String(RandomNumberGenerator.GetBytes(bytes))
-            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        static string NewId(int bytes = 24) => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(bytes));
         string NewSession()
         {
             var session = NewId();
@@ -53,8 +53,7 @@ public static class LicenseServer
         {
             var grant = body.TryGetProperty("grant", out var g) ? g.GetString() ?? "" : "";
             var verifier = body.TryGetProperty("verifier", out var v) ? v.GetString() ?? "" : "";
-            var hash = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)))
-                .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            var hash = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
             if (!grants.TryRemove(grant, out var challenge) || challenge != hash)
                 return Refuse("bad_grant", "This sign-in grant is unknown or its verifier does not match.", 400);
             var session = NewSession();
