@@ -93,11 +93,11 @@ public static class DiscordSignIn
             string? g = null, s = null;
             foreach (var pair in query.Split('&', StringSplitOptions.RemoveEmptyEntries))
             {
-                var i = pair.Split('=', 2);
-                if (i.Length == 2)
+                var kv = pair.Split('=', 2);
+                if (kv.Length == 2)
                 {
-                    if (i[0] == "grant") g = Uri.UnescapeDataString(i[1]);
-                    else if (i[0] == "state") s = Uri.UnescapeDataString(i[1]);
+                    if (kv[0] == "grant") g = Uri.UnescapeDataString(kv[1]);
+                    else if (kv[0] == "state") s = Uri.UnescapeDataString(kv[1]);
                 }
             }
             if (g is not null && s is not null &&

@@ -197,9 +197,9 @@ public static class ProUi
                 canvas.Children.Add(line);
             }
 
-            if (marker is { } line2)
+            if (marker is { } markerValue)
             {
-                var y = height - 4 - (line2 / max) * (height - 8);
+                var y = height - 4 - (markerValue / max) * (height - 8);
                 canvas.Children.Add(new Line { X1 = 0, X2 = width, Y1 = y, Y2 = y,
                     Stroke = Brush("WarnBrush", "#F2C46B"), StrokeThickness = 1, StrokeDashArray = new DoubleCollection { 3, 3 } });
             }
